@@ -264,7 +264,7 @@ public class ScratchBehaviour : MonoBehaviour
             bool held = _keyHeld && wantWhileHolding;
             var pose = Pose.FromConfig();
             // Own face: a random eye combo is drawn at the start of each hold.
-            if (ScratchPlugin.FaceEyes.Value && ScratchPlugin.FaceMode.Value == FaceEyes.OwnFace)
+            if (ScratchPlugin.FaceEyes.Value && ScratchPlugin.FaceMode.Value == EyeMode.Random)
             {
                 if (held && !st.held) { _drawn = ScratchFace.Draw(); if (ScratchPlugin.DebugLog.Value) { var pv = pose; pv.SetEyes(_drawn); ScratchPlugin.L.LogInfo($"[BWScratch] eyes: drew '{_drawn.name}' = {pv.EyesText}"); } }
                 pose.SetEyes(_drawn);
