@@ -22,11 +22,11 @@ new ScratchPlugin().Load();
 PlayerCharacter you = Game.Spawn("you", 7, !otherMachine, Vector3.zero, Vector3.forward);
 PlayerCharacter other = Game.Spawn("other", 12, otherMachine, new Vector3(0f, 0f, .7f), Vector3.forward);
 PlayerCharacter local = otherMachine ? other : you;
-Console.WriteLine(otherMachine ? "[game] the other player's machine: your moves come from " + EchoFile : "[game] your machine: you stand behind the other player, who has their back to you");
+Console.WriteLine((otherMachine ? "[game] the other player's machine: your moves come from " + EchoFile : "[game] your machine: you stand behind the other player, who has their back to you")
+    + $"; {local.name} asleep: {local.sleeper.localIsSleeping}");
 
 KeyCode key = new ConfigFile(Path.Combine("BepInEx", "config", "bigwalk.scratch.cfg")).Bind("Keys", "Scratch", KeyCode.Quote, "").Value;
 int frame = 0;
-Report();
 Phase("you hold the Scratch key, looking away from the other player", true, new Vector3(-1f, 0f, 0f));
 Phase("you let go", false, new Vector3(-1f, 0f, 0f));
 Phase("you turn to look at the other player and hold the key", true, Vector3.forward);

@@ -40,7 +40,11 @@ namespace BepInEx.Unity.IL2CPP
 
         /// <summary>Makes the behaviour on an object of its own; the engine then calls its Update() each frame.</summary>
         public T AddComponent<T>() where T : MonoBehaviour
-            => new GameObject(typeof(T).Name).Attach((T)Activator.CreateInstance(typeof(T), IntPtr.Zero));
+        {
+            T behaviour = new GameObject(typeof(T).Name).Attach((T)Activator.CreateInstance(typeof(T), IntPtr.Zero));
+            MonoBehaviour.Live.Add(behaviour);
+            return behaviour;
+        }
     }
 }
 

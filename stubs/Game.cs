@@ -83,16 +83,23 @@ public class PlayerArms : MonoBehaviour
     public void LateUpdate()
     {
         Transform cam = playerCharacter.cameraTransform;
-        localRightArmSpline.startTransform.position = cam.position + Vector3.Cross(Vector3.up, cam.forward).normalized * .2f - Vector3.up * .25f;
-        localLeftArmSpline.startTransform.position = cam.position - Vector3.Cross(Vector3.up, cam.forward).normalized * .2f - Vector3.up * .25f;
-        foreach (LimbSpline s in new[] { rightArmLimbSpline, leftArmLimbSpline, localRightArmSpline, localLeftArmSpline })
-        {
-            Vector3 shoulder = s.startTransform.position, fwd = s == rightArmLimbSpline || s == leftArmLimbSpline ? playerCharacter.transform.forward : cam.forward;
-            Vector3 side = shoulder - playerCharacter.transform.position; side.y = 0f;
-            s.endTransform.position = shoulder + side.normalized * .05f + fwd * .1f - Vector3.up * .42f;
-            s.handleTransform.position = (shoulder + s.endTransform.position) * .5f + side.normalized * .05f;
-            s.Refresh();
-        }
+        Vector3 camRight = Vector3.Cross(Vector3.up, cam.forward).normalized;
+        localRightArmSpline.startTransform.position = cam.position + camRight * .2f - Vector3.up * .25f;
+        localLeftArmSpline.startTransform.position = cam.position - camRight * .2f - Vector3.up * .25f;
+        Hang(rightArmLimbSpline, playerCharacter.transform.forward);
+        Hang(leftArmLimbSpline, playerCharacter.transform.forward);
+        Hang(localRightArmSpline, cam.forward);
+        Hang(localLeftArmSpline, cam.forward);
+    }
+
+    void Hang(LimbSpline s, Vector3 forward)
+    {
+        Vector3 shoulder = s.startTransform.position, side = shoulder - playerCharacter.transform.position;
+        side.y = 0f;
+        side.Normalize();
+        s.endTransform.position = shoulder + side * .05f + forward * .1f - Vector3.up * .42f;
+        s.handleTransform.position = (shoulder + s.endTransform.position) * .5f + side * .05f;
+        s.Refresh();
     }
 }
 
@@ -148,15 +155,15 @@ public static class Game
         Transform root = go.transform;
         root.position = at;
         root.forward = facing;
-        Transform Part(string name, Transform parent, float x, float y, float z, float size = 0f)
+        Transform Part(string name, Transform parent, float x, float y, float z, Vector3? mesh = null)
         {
             Transform t = new GameObject(name).transform;
             t.parent = parent;
             t.position = root.TransformPoint(new Vector3(x, y, z));
             t.forward = facing;
-            if (size > 0f)
+            if (mesh != null)
             {
-                t.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds { extents = name == BumName ? BumSize : Vector3.one * size } };
+                t.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds { extents = mesh.Value } };
                 t.gameObject.AddComponent<MeshRenderer>();
             }
             return t;
@@ -168,13 +175,13 @@ public static class Game
             s.startTransform = Part(name + "Shoulder", shoulderParent, x, y, 0f);
             s.handleTransform = Part(name + "Elbow", s.transform, x, y - .2f, 0f);
             s.endTransform = Part(name + "Hand", s.transform, x, y - .4f, 0f);
-            Part(name + "HandMesh", s.endTransform, x, y - .4f, 0f, .06f);
+            Part(name + "HandMesh", s.endTransform, x, y - .4f, 0f, Vector3.one * .06f);
             return s;
         }
 
         var pc = go.AddComponent<PlayerCharacter>();
         Transform pelvis = Part("Pelvis", root, 0f, .6f, 0f);
-        Part(BumName, pelvis, 0f, .6f, 0f, 1f);
+        Part(BumName, pelvis, 0f, .6f, 0f, BumSize);
         pc.registry = new PlayerRegistry { root = root, armUprightBone = Part("ArmUpright", pelvis, 0f, .9f, 0f), headBone = Part("Head", root, 0f, 1.4f, 0f) };
         pc.cameraTransform = Part("Camera", root, 0f, 1.5f, 0f);
         pc.sleeper = new PlayerSleeper { localIsSleeping = local };
@@ -216,7 +223,7 @@ public static class Game
     public static void Frame()
     {
         Time.Advance(FrameTime);
-        foreach (MonoBehaviour b in MonoBehaviour.Live.ToArray())
+        foreach (MonoBehaviour b in MonoBehaviour.Live)
             b.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(b, null);
         foreach (PlayerCharacter pc in Players) pc.arms.LateUpdate();
         foreach (PlayerCharacter pc in Players)

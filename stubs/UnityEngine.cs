@@ -44,7 +44,6 @@ namespace UnityEngine
         {
             c.gameObject = this;
             components.Add(c);
-            if (c is MonoBehaviour b) MonoBehaviour.Live.Add(b);
             return c;
         }
 
@@ -133,7 +132,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
-        /// <summary>The behaviours the engine gives an Update() each frame.</summary>
+        /// <summary>The behaviours the engine gives an Update() each frame: here, the ones a plug-in added.</summary>
         internal static readonly List<MonoBehaviour> Live = new();
 
         public MonoBehaviour() { }
@@ -185,7 +184,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere }
 
-    public enum KeyCode { None, Quote }
+    public enum KeyCode { Quote }
 
     public static class Time
     {
