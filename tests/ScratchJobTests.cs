@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -26,9 +25,9 @@ public class ScratchJobTests
         {
             var (you, _) = World();
             bool left = side == ScratchHand.Left;
-            Transform hand = left ? you.arms.leftHand : you.arms.rightHand, rest = left ? you.arms.rightHand : you.arms.leftHand;
+            Transform hand = left ? you.arms.leftHand : you.arms.rightHand, otherHand = left ? you.arms.rightHand : you.arms.leftHand;
             Transform firstPerson = left ? you.arms.localLeftHand : you.arms.localRightHand;
-            Vector3 handRest = hand.position, otherRest = rest.position;
+            Vector3 handRest = hand.position, otherRest = otherHand.position;
 
             Play(BlendInFrames, true);
             Vector3[] rub = Enumerable.Range(0, 16).Select(_ => { Play(1, true); return hand.position; }).ToArray();
@@ -36,7 +35,7 @@ public class ScratchJobTests
             Assert.All(rub, p => Assert.InRange(Game.BumGap(you, p), handR - .01f, handR + .01f)); // on the surface, never inside
             Assert.True(Vector3.Distance(rub[0], rub[15]) < .005f, "one rub takes 1/Speed s");   // 4 rubs a second: 15 frames
             Assert.True(Vector3.Distance(rub[0], rub[7]) > .02f, "the hand moves within a rub");
-            Assert.Equal(otherRest, rest.position);
+            Assert.Equal(otherRest, otherHand.position);
             Assert.True(Vector3.Distance(firstPerson.position, hand.position) < .01f, "the first-person hand follows");
 
             Play(BlendOutFrames, false);
