@@ -9,7 +9,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using BWScratch;
 using UnityEngine;
 
@@ -18,14 +17,15 @@ const string EchoFile = "echoes.txt";
 int[] echoes = otherMachine ? File.ReadAllLines(EchoFile).Select(l => int.Parse(l, NumberStyles.HexNumber)).ToArray() : null;
 using StreamWriter sent = otherMachine ? null : new StreamWriter(EchoFile);
 
-new ScratchPlugin().Load();
+var plugin = new ScratchPlugin();
+plugin.Load();
 PlayerCharacter you = Game.Spawn("you", 7, !otherMachine, Vector3.zero, Vector3.forward);
 PlayerCharacter other = Game.Spawn("other", 12, otherMachine, new Vector3(0f, 0f, .7f), Vector3.forward);
 PlayerCharacter local = otherMachine ? other : you;
 Console.WriteLine((otherMachine ? "[game] the other player's machine: your moves come from " + EchoFile : "[game] your machine: you stand behind the other player, who has their back to you")
     + $"; {local.name} asleep: {local.sleeper.localIsSleeping}");
 
-KeyCode key = new ConfigFile(Path.Combine("BepInEx", "config", "bigwalk.scratch.cfg")).Bind("Keys", "Scratch", KeyCode.Quote, "").Value;
+KeyCode key = plugin.Config.Bind("Keys", "Scratch", KeyCode.Quote, "").Value;
 int frame = 0;
 Phase("you hold the Scratch key, looking away from the other player", true, new Vector3(-1f, 0f, 0f));
 Phase("you let go", false, new Vector3(-1f, 0f, 0f));
