@@ -15,7 +15,10 @@ public class RuleTests
         foreach (int id in Enumerable.Range(1, 9).Concat(p.EyeIds)) q.Set(id, Pose.Dequantise(id, Pose.Quantise(id, p.Get(id))));
 
         for (int id = 1; id <= 9; id++)
-            Assert.InRange(q.Get(id) - p.Get(id), -(Pose.Dequantise(id, 1) - Pose.Dequantise(id, 0)) / 2f, (Pose.Dequantise(id, 1) - Pose.Dequantise(id, 0)) / 2f);
+        {
+            float halfStep = (Pose.Dequantise(id, 1) - Pose.Dequantise(id, 0)) / 2f;
+            Assert.InRange(q.Get(id) - p.Get(id), -halfStep, halfStep);
+        }
         Assert.Equal((Pose.LookCustom, p.eyeL, p.eyeR, true, p.rhythmEye, 3), (q.look, q.eyeL, q.eyeR, q.rhythm, q.rhythmEye, q.rhythmEvery));
         Assert.Equal((0, 31), (Pose.Quantise(1, -500f), Pose.Quantise(1, 500f)));
     }
