@@ -334,7 +334,7 @@ public class ScratchBehaviour : MonoBehaviour
         if (cam == null) return null;
         // Distance is measured from my shoulder on the scratching side.
         var mySpline = left ? arms.leftArmLimbSpline : arms.rightArmLimbSpline;
-        Vector3 hand = mySpline != null && mySpline.startTransform != null ? mySpline.startTransform.position : cam.position;
+        Vector3 shoulder = mySpline != null && mySpline.startTransform != null ? mySpline.startTransform.position : cam.position;
         float angle = ScratchPlugin.AimAngle.Value, range = ScratchPlugin.Range.Value;
         PlayerState best = null;
         float bestAng = 999f;
@@ -345,7 +345,7 @@ public class ScratchBehaviour : MonoBehaviour
             if (Time.frameCount - s.lastSeenFrame > 5) continue;  // left the game / out of relevance
             Vector3 centre;
             try { centre = BumCentre(GetCache(s.pc, null), RootOf(s.pc)); } catch { continue; }
-            float dist = Vector3.Distance(centre, hand);
+            float dist = Vector3.Distance(centre, shoulder);
             float ang = Vector3.Angle(cam.forward, centre - cam.position);
             // Aiming at the head or at the middle between head and bum counts too.
             try
@@ -388,8 +388,8 @@ public class ScratchBehaviour : MonoBehaviour
     {
         // The closest player within 3 m of the scratcher whose netId matches the target's low bits.
         if (st.targetNetLow < 0 || !st.nonceReady || st.pc == null) return null;
-        Vector3 ref_;
-        try { ref_ = st.pc.transform.position; } catch { return null; }
+        Vector3 scratcherPos;
+        try { scratcherPos = st.pc.transform.position; } catch { return null; }
         PlayerState victim = null;
         float best = 3f;
         foreach (var kv in _states)
@@ -398,7 +398,7 @@ public class ScratchBehaviour : MonoBehaviour
             if (s == st || s.pc == null) continue;
             if (Time.frameCount - s.lastSeenFrame > 5) continue;
             if ((int)(s.netId & 31u) != st.targetNetLow) continue;
-            float d; try { d = Vector3.Distance(s.pc.transform.position, ref_); } catch { continue; }
+            float d; try { d = Vector3.Distance(s.pc.transform.position, scratcherPos); } catch { continue; }
             if (d < best) { best = d; victim = s; }
         }
         if (victim == null && ScratchPlugin.DebugLog.Value)
@@ -519,29 +519,29 @@ public class ScratchBehaviour : MonoBehaviour
         float t = (Time.time - st.startTime) * p.hz * Mathf.PI * 2f;
         float amp = p.amp;
         Vector3 dirAxis = Vector3.Cross(up, dir).normalized;
-        Vector3 PerpAxis = Vector3.Cross(dir, dirAxis).normalized;
+        Vector3 perpAxis = Vector3.Cross(dir, dirAxis).normalized;
         float dirs = p.dir * Mathf.Deg2Rad;
-        Vector3 wobble = (PerpAxis * Mathf.Cos(dirs) + dirAxis * Mathf.Sin(dirs)) * (Mathf.Sin(t) * amp) + dir * (Mathf.Cos(t * 2f) * amp * .15f);
+        Vector3 wobble = (perpAxis * Mathf.Cos(dirs) + dirAxis * Mathf.Sin(dirs)) * (Mathf.Sin(t) * amp) + dir * (Mathf.Cos(t * 2f) * amp * .15f);
 
         Vector3 handTarget = handBase + wobble;
         Vector3 elbowTarget = elbowBase + wobble * .5f;
         Vector3 toHand = handTarget - shoulderP;
         if (toHand.magnitude > reach) handTarget = shoulderP + toHand.normalized * reach;
 
-        Vector3 ap = hand.position, ar = elbowT.position;
-        ArmRec rec = Rec(spl); RestPose(rec, ap, ar, out Vector3 re, out Vector3 rl, out string restSrc);
+        Vector3 gameHand = hand.position, gameElbow = elbowT.position;
+        ArmRec rec = Rec(spl); RestPose(rec, gameHand, gameElbow, out Vector3 restHand, out Vector3 restElbow, out string restSrc);
         float sw = Mathf.SmoothStep(0f, 1f, st.weight);
-        Vector3 gp = Vector3.Lerp(re, handTarget, sw);
-        Vector3 ef = Vector3.Lerp(rl, elbowTarget, sw);
-        gp = KeepOutside(c, gp, centre, off);
-        ef = KeepOutside(c, ef, centre, .05f);
-        hand.position = gp;
-        elbowT.position = ef;
+        Vector3 handPos = Vector3.Lerp(restHand, handTarget, sw);
+        Vector3 elbowPos = Vector3.Lerp(restElbow, elbowTarget, sw);
+        handPos = KeepOutside(c, handPos, centre, off);
+        elbowPos = KeepOutside(c, elbowPos, centre, .05f);
+        hand.position = handPos;
+        elbowT.position = elbowPos;
         try { spl.Refresh(); } catch (Exception e) { Once("refreshcall", "[BWScratch] spline.Refresh failed: " + e.Message); }
 
         if (local)
         {
-            if (vic != null) PoseLocalArm(arms, left, gp, ef, shoulderP, st);
+            if (vic != null) PoseLocalArm(arms, left, handPos, elbowPos, shoulderP, st);
             else PoseLocalArmOwn(arms, left, KeepOutside(c, handTarget, centre, off), KeepOutside(c, elbowTarget, centre, .05f), shoulderP, sw, st);
         }
 
@@ -576,7 +576,7 @@ public class ScratchBehaviour : MonoBehaviour
                 catch (Exception e) { geo = "geo err " + e.Message; }
                 ScratchPlugin.L.LogInfo($"[BWScratch] {who} f{Time.frameCount} {(left ? "Left" : "Right")} target={(vic != null ? vic.name : "own bum")} centre={centre} shoulder={shoulderP} {geo} handTarget={handTarget} elbowTarget={elbowTarget} reach={(handTarget - shoulderP).magnitude:0.00} pose: angle={p.handAngle:0} elev={p.handElev:0} press={p.press:0.00} elbow={p.elbowAngle:0}/{p.elbowElev:0}/{p.elbowRadius:0.00} amp={p.amp:0.000} hz={p.hz:0.0} dir={p.dir:0} eyes={p.EyesText}");
             }
-            if (f <= 3 || f == 5 || f == 10 || f == 20 || f == 40 || f == 80 || f == 160) ScratchPlugin.L.LogInfo($"[BWScratch] {who} n{f} f{Time.frameCount} t={Time.unscaledTime - st.startTime:0.000}s w={sw:0.00} rest[{restSrc}]={re} postGame={ap} refreshes={(rec.refreshFrame == Time.frameCount ? rec.refreshes : 0)} -> hand={gp} (to target {((gp - handTarget).magnitude):0.000}) | other[{otherSrc}] {otherBefore} -> {otherAfter}");
+            if (f <= 3 || f == 5 || f == 10 || f == 20 || f == 40 || f == 80 || f == 160) ScratchPlugin.L.LogInfo($"[BWScratch] {who} n{f} f{Time.frameCount} t={Time.unscaledTime - st.startTime:0.000}s w={sw:0.00} rest[{restSrc}]={restHand} postGame={gameHand} refreshes={(rec.refreshFrame == Time.frameCount ? rec.refreshes : 0)} -> hand={handPos} (to target {((handPos - handTarget).magnitude):0.000}) | other[{otherSrc}] {otherBefore} -> {otherAfter}");
         }
     }
 
@@ -616,12 +616,12 @@ public class ScratchBehaviour : MonoBehaviour
             Vector3 goal = want.magnitude > reach ? shoulderLocal + want.normalized * reach : handWorld;
             Vector3 elbowGoal = shoulderLocal + (goal - shoulderLocal) * .5f + (elbowWorld - (bodyShoulder + (handWorld - bodyShoulder) * .5f));
             Vector3 handNow = localHand.position;
-            Vector3 eltNow = lh != null ? lh.position : elbowGoal;
+            Vector3 elbowNow = lh != null ? lh.position : elbowGoal;
             Vector3 handOut = Vector3.Lerp(handNow, goal, w);
-            Vector3 eltOut = Vector3.Lerp(eltNow, elbowGoal, w);
-            if (ScratchPlugin.DebugLog.Value && st.framesLogged == 1) ScratchPlugin.L.LogInfo($"[BWScratch] local arm (own bum): shoulder={shoulderLocal} (body shoulder {bodyShoulder}) hand {handNow} -> {goal} elbow {eltNow} -> {elbowGoal} reach={want.magnitude:0.00}");
+            Vector3 elbowOut = Vector3.Lerp(elbowNow, elbowGoal, w);
+            if (ScratchPlugin.DebugLog.Value && st.framesLogged == 1) ScratchPlugin.L.LogInfo($"[BWScratch] local arm (own bum): shoulder={shoulderLocal} (body shoulder {bodyShoulder}) hand {handNow} -> {goal} elbow {elbowNow} -> {elbowGoal} reach={want.magnitude:0.00}");
             localHand.position = handOut;
-            if (lh != null) lh.position = eltOut;
+            if (lh != null) lh.position = elbowOut;
             try { localSpl.Refresh(); } catch (Exception e) { Once("refreshlocal", "[BWScratch] local spline.Refresh failed: " + e.Message); }
         }
         catch (Exception e) { Once("localarmown", "[BWScratch] local arm (own bum) error: " + e.Message); }
