@@ -116,11 +116,11 @@ internal struct Pose
         }
     }
 
-    static int Look(float v) { int q = (int)v; return q < 0 || q > 11 ? 0 : q; }
+    static int Look(int q) { return q < 0 || q > 11 ? 0 : q; }
 
     public static int Quantise(int id, float v) => Raw[id] ? Mathf.Clamp(Mathf.RoundToInt(v), 0, LookCustom)
         : Mathf.Clamp(Mathf.RoundToInt(Mathf.InverseLerp(Min[id], Max[id], v) * 31), 0, LookCustom);
-    public static float Dequantise(int id, int q) => Raw[id] ? (Mathf.Clamp(q, 0, LookCustom))
+    public static float Dequantise(int id, int q) => Raw[id] ? Mathf.Clamp(q, 0, LookCustom)
         : Mathf.Lerp(Min[id], Max[id], Mathf.Clamp(q, 0, LookCustom) / 31f);
 }
 
@@ -248,7 +248,7 @@ internal static class ScratchFace
         {
             if (now < st.startleUntil)
             {
-                l = r = 8;
+                l = r = (int)EyeLook.SmallCircle;
                 return true;
             }
             EyeCombo c = st.reaction;
